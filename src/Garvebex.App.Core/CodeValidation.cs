@@ -1,0 +1,5 @@
+using System.Net.NetworkInformation;
+
+namespace VpnClient;
+
+public enum CodeResult { Ok, Invalid, TooMany, Network, Unavailable }

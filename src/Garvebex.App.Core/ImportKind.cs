@@ -1,0 +1,8 @@
+namespace VpnClient;
+
+public enum ImportKind
+{
+    Subscription,
+    Vless,
+    AmneziaWg,
+}

@@ -1,0 +1,26 @@
+namespace VpnClient;
+
+public enum GarvebexDesktopAction
+{
+    ToggleConnection,
+    Vless,
+    Awg,
+    TelegramProxy,
+    ExceptRussia,
+    SelectedApps,
+    Apps,
+    Site,
+    Telegram,
+    Ping,
+    AddSubscription,
+    RefreshSubscription,
+    ManageSubscriptions,
+    NetworkSettings,
+}
+
+public enum GarvebexDesktopPhase
+{
+    Offline = 0,
+    Connecting = 1,
+    Online = 2,
+}
