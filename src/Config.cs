@@ -60,7 +60,7 @@ public static class ConfigBuilder
 
         route.Add(new JsonObject { ["rule_set"] = ToArray(new[] { "geoip-ru" }), ["outbound"] = "direct" });
 
-        if (mode == TunnelMode.AllExcept)
+        if (mode == TunnelMode.ExceptSelected)
         {
             if (exeSet.Length > 0)
                 route.Add(new JsonObject { ["process_name"] = ToArray(exeSet), ["outbound"] = "direct" });
@@ -91,7 +91,7 @@ public static class ConfigBuilder
                         ["server"] = "local"
                     }
                 },
-                ["final"] = mode == TunnelMode.AllExcept ? "remote" : "local",
+                ["final"] = mode == TunnelMode.ExceptSelected ? "remote" : "local",
                 ["strategy"] = "ipv4_only"
             },
 
@@ -139,7 +139,7 @@ public static class ConfigBuilder
                         ["path"] = ruleSetPath
                     }
                 },
-                ["final"] = mode == TunnelMode.AllExcept ? "proxy" : "direct"
+                ["final"] = mode == TunnelMode.ExceptSelected ? "proxy" : "direct"
             }
         };
 

@@ -188,6 +188,10 @@ public partial class MainWindow : Window
             case GarvebexDesktopAction.RefreshSubscription:
                 RefreshBtn_Click(this, new RoutedEventArgs());
                 break;
+            case GarvebexDesktopAction.CopyIp:
+                if (!string.IsNullOrEmpty(_ip))
+                    try { Clipboard.SetText(_ip); } catch { }
+                break;
         }
         SyncDesktop();
     }
@@ -509,7 +513,7 @@ public partial class MainWindow : Window
         _settings.Sources ??= new();
         _settings.TgSources ??= new();
         _settings.CustomExcludedExe ??= new();
-        (_settings.Mode == TunnelMode.ExceptRussia ? ModeExceptTab : ModeOnlyTab).IsChecked = true;
+        (_settings.Mode == TunnelMode.ExceptSelected ? ModeExceptTab : ModeOnlyTab).IsChecked = true;
         (_settings.Protocol switch
         {
             VpnProtocol.AmneziaWg => AwgTab,
@@ -521,7 +525,7 @@ public partial class MainWindow : Window
     /// <returns>true, если файл записан.</returns>
     private bool SaveSettings()
     {
-        _settings.Mode = ModeExceptTab.IsChecked == true ? TunnelMode.ExceptRussia : TunnelMode.OnlySelected;
+        _settings.Mode = ModeExceptTab.IsChecked == true ? TunnelMode.ExceptSelected : TunnelMode.OnlySelected;
         _settings.Protocol = AllTab.IsChecked == true ? VpnProtocol.All
             : AwgTab.IsChecked == true ? VpnProtocol.AmneziaWg
             : TgTab.IsChecked == true ? VpnProtocol.Telegram

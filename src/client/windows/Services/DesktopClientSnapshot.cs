@@ -16,6 +16,7 @@ public enum GarvebexDesktopAction
     RefreshSubscription,
     ManageSubscriptions,
     NetworkSettings,
+    CopyIp,
 }
 
 public enum GarvebexDesktopPhase
