@@ -23,11 +23,7 @@ public static class SubscriptionService
         public SubscriptionInfo? Info { get; init; }
     }
 
-    public static ServerProfile? ParseVless(string link)
-    {
-        try { return ProxyLinks.FromLink(link, "vless", "none"); }
-        catch { return null; }
-    }
+    public static ServerProfile? ParseVless(string link) => ProxyLinks.FromLink(link, "vless", "none");
 
     public static string NormalizeSource(string source) => (source ?? "").Trim();
 
