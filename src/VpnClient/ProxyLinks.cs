@@ -100,7 +100,7 @@ public static class ProxyLinks
     /// <summary>vmess:// + base64 JSON (ps, add, port, id, aid, scy, net, type, host, path, tls, sni, alpn, fp).</summary>
     private static ServerProfile? ParseVmess(string link)
     {
-        var json = DecodeBase64(link.Trim()["vmess://".Length..]);
+        var json = DecodeBase64(link["vmess://".Length..]);
         if (json is null) return null;
         using var doc = JsonDocument.Parse(json);
         var root = doc.RootElement;
@@ -131,7 +131,6 @@ public static class ProxyLinks
     /// <summary>ss://base64(method:password)@host:port#name или ss://base64(method:password@host:port)#name.</summary>
     private static ServerProfile? ParseSs(string link)
     {
-        link = link.Trim();
         var body = link["ss://".Length..];
         var hash = body.IndexOf('#');
         var main = hash >= 0 ? body[..hash] : body;
