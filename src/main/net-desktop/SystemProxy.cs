@@ -1,5 +1,8 @@
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using System.Runtime.InteropServices;
+using System.Text;
 using System.Text.Json;
 using Microsoft.Win32;
 
@@ -21,14 +24,14 @@ public sealed class SystemProxy
     private static extern bool InternetSetOption(IntPtr hInternet, int option, IntPtr buffer, int length);
 
     private readonly string _sessionPath;
+    private TcpListener? _pacServer;
 
     public SystemProxy(string sessionPath) => _sessionPath = sessionPath;
-
-    private string PacPath => Path.Combine(Path.GetDirectoryName(_sessionPath)!, "proxy.pac");
 
     public void Apply(SystemProxyMode mode, int port, List<string> directDomains)
     {
         if (mode is not (SystemProxyMode.Set or SystemProxyMode.Pac)) return;
+        StopPac();
         SaveSession();
         var domains = directDomains.Select(d => d.Trim().TrimStart('.')).Where(d => d.Length > 0).Distinct().ToList();
         using (var key = Registry.CurrentUser.CreateSubKey(SettingsKey, true))
@@ -42,9 +45,9 @@ public sealed class SystemProxy
             }
             else
             {
-                File.WriteAllText(PacPath, PacScript(port, domains));
+                var pacPort = ServePac(PacScript(port, domains));
                 key.SetValue("ProxyEnable", 0, RegistryValueKind.DWord);
-                key.SetValue("AutoConfigURL", new Uri(PacPath).AbsoluteUri);
+                key.SetValue("AutoConfigURL", $"http://127.0.0.1:{pacPort}/proxy.pac");
             }
         }
         Notify();
@@ -52,6 +55,7 @@ public sealed class SystemProxy
 
     public void Restore()
     {
+        StopPac();
         if (!File.Exists(_sessionPath)) return;
         var saved = JsonSerializer.Deserialize<Dictionary<string, string?>>(File.ReadAllText(_sessionPath)) ?? new();
         using (var key = Registry.CurrentUser.CreateSubKey(SettingsKey, true))
@@ -65,7 +69,6 @@ public sealed class SystemProxy
         }
         Notify();
         File.Delete(_sessionPath);
-        try { File.Delete(PacPath); } catch { }
     }
 
     /// <summary>Без ручного прокси, без PAC и без автоопределения.</summary>
@@ -96,6 +99,58 @@ public sealed class SystemProxy
         "    if (host === direct[i] || dnsDomainIs(host, \".\" + direct[i])) return \"DIRECT\";\n" +
         $"  return \"PROXY 127.0.0.1:{port}\";\n" +
         "}\n";
+
+    /// <summary>
+    /// Windows 10/11 не читают PAC по file://, поэтому скрипт отдаётся по http с loopback
+    /// (TcpListener не требует резервирования URL, в отличие от HttpListener).
+    /// </summary>
+    private int ServePac(string script)
+    {
+        var body = Encoding.UTF8.GetBytes(script);
+        var header = Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Type: application/x-ns-proxy-autoconfig\r\n" +
+            $"Content-Length: {body.Length}\r\nConnection: close\r\n\r\n");
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        _pacServer = listener;
+        _ = Task.Run(async () =>
+        {
+            while (true)
+            {
+                TcpClient client;
+                try { client = await listener.AcceptTcpClientAsync(); }
+                catch { return; } // слушатель остановлен
+                _ = Task.Run(async () =>
+                {
+                    using (client)
+                    {
+                        try
+                        {
+                            // Сначала дочитываем запрос: закрытие с непрочитанными данными обрывает ответ.
+                            var stream = client.GetStream();
+                            var buffer = new byte[4096];
+                            var request = "";
+                            while (!request.Contains("\r\n\r\n"))
+                            {
+                                var read = await stream.ReadAsync(buffer);
+                                if (read == 0) break;
+                                request += Encoding.ASCII.GetString(buffer, 0, read);
+                            }
+                            await stream.WriteAsync(header);
+                            await stream.WriteAsync(body);
+                        }
+                        catch { }
+                    }
+                });
+            }
+        });
+        return ((IPEndPoint)listener.LocalEndpoint).Port;
+    }
+
+    private void StopPac()
+    {
+        _pacServer?.Stop();
+        _pacServer = null;
+    }
 
     private void SaveSession()
     {
