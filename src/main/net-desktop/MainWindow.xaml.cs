@@ -88,6 +88,7 @@ public partial class MainWindow : Window
     private string _down, _up;
     private bool _connected;
     private bool _hideDetails;
+    private readonly Queue<string> _logLines = new();
     private readonly HashSet<string> _failedSources = new();
     private IServerItem _connectedItem;
     private bool _switching;
@@ -191,6 +192,9 @@ public partial class MainWindow : Window
             case GarvebexDesktopAction.CopyIp:
                 if (!string.IsNullOrEmpty(_ip))
                     try { Clipboard.SetText(_ip); } catch { }
+                break;
+            case GarvebexDesktopAction.Logs:
+                Mb.Show(this, _logLines.Count == 0 ? "Журнал пока пуст" : string.Join("\n", _logLines), "Журнал");
                 break;
         }
         SyncDesktop();
@@ -427,6 +431,8 @@ public partial class MainWindow : Window
         _runner.LogLine += line => Dispatcher.BeginInvoke(() =>
         {
             if (_hideDetails) return;
+            _logLines.Enqueue(line);
+            if (_logLines.Count > 30) _logLines.Dequeue();
             HintText.Text = line.Length > 140 ? line[..140] : line;
         });
         _runner.Died += message => Dispatcher.BeginInvoke(() =>

@@ -17,6 +17,7 @@ public enum GarvebexDesktopAction
     ManageSubscriptions,
     NetworkSettings,
     CopyIp,
+    Logs,
 }
 
 public enum GarvebexDesktopPhase
