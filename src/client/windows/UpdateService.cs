@@ -132,7 +132,7 @@ public static class UpdateService
                 if (total > 0) progress?.Report((double)read / total);
             }
         }
-        await using (var f = File.OpenRead(part))
+        await using (var f = new FileStream(part, FileMode.Open, FileAccess.Read, FileShare.Read | FileShare.Delete))
         {
             var hash = Convert.ToHexString(await SHA256.HashDataAsync(f, ct)).ToLowerInvariant();
             if (!CryptographicOperations.FixedTimeEquals(System.Text.Encoding.ASCII.GetBytes(hash), System.Text.Encoding.ASCII.GetBytes(info.Sha256)))

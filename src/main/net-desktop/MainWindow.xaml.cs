@@ -522,6 +522,7 @@ public partial class MainWindow : Window
         (_settings.Mode == TunnelMode.ExceptSelected ? ModeExceptTab : ModeOnlyTab).IsChecked = true;
         (_settings.Protocol switch
         {
+            VpnProtocol.All => AllTab,
             VpnProtocol.AmneziaWg => AwgTab,
             VpnProtocol.Telegram => TgTab,
             _ => VlessTab
@@ -545,6 +546,14 @@ public partial class MainWindow : Window
             return true;
         }
         catch { return false; }
+    }
+
+    /// <summary>Имя «AmneziaWG N», под которым ещё нет сохранённого файла.</summary>
+    private string NextAwgName()
+    {
+        var n = _awgProfiles.Count + 1;
+        while (File.Exists(Path.Combine(AwgStorePath, $"AmneziaWG {n}.conf"))) n++;
+        return $"AmneziaWG {n}";
     }
 
     private void LoadAwgProfiles()
@@ -1360,7 +1369,7 @@ public partial class MainWindow : Window
         {
             if (text.TrimStart().StartsWith("[Interface]", StringComparison.OrdinalIgnoreCase))
             {
-                var name = $"AmneziaWG {_awgProfiles.Count + 1}";
+                var name = NextAwgName();
                 var profile = AwgParser.Parse(text, name);
                 if (profile == null)
                 {
@@ -1561,7 +1570,7 @@ public partial class MainWindow : Window
             }
             else if (request.Kind == ImportKind.AmneziaWg)
             {
-                var name = $"AmneziaWG {_awgProfiles.Count + 1}";
+                var name = NextAwgName();
                 var profile = AwgParser.Parse(request.Payload, name);
                 if (profile == null) { HintText.Text = "Некорректный конфиг AmneziaWG"; return; }
                 Directory.CreateDirectory(AwgStorePath);
