@@ -1675,13 +1675,13 @@ public partial class MainWindow : Window
                     var bridgePort = SingBoxRunner.FreePort();
                     if (proxyMode is SystemProxyMode.Set or SystemProxyMode.Pac)
                         do mixedPort = SingBoxRunner.FreePort(); while (mixedPort == bridgePort);
-                    var xrayUuid = Convert.ToHexString(RandomNumberGenerator.GetBytes(8));
-                    var xrayPath = Convert.ToHexString(RandomNumberGenerator.GetBytes(16));
-                    var xrayConfig = XrayConfigBuilder.Build(profile, bridgePort, xrayUuid, xrayPath);
+                    var bridgeUser = Convert.ToHexString(RandomNumberGenerator.GetBytes(8));
+                    var bridgePassword = Convert.ToHexString(RandomNumberGenerator.GetBytes(16));
+                    var xrayConfig = XrayConfigBuilder.Build(profile, bridgePort, bridgeUser, bridgePassword);
                     var config = ConfigBuilder.Build(bridgePort, _exclusions, _settings.Mode,
                         _settings.CustomExcludedExe,
                         Path.Combine(SingBoxRunner.DataDir, "rule-sets"),
-                        xrayUuid, xrayPath, mixedPort, vpnDns, directDns, useTun);
+                        bridgeUser, bridgePassword, mixedPort, vpnDns, directDns, useTun);
                     _runner.Start(xrayConfig, config, bridgePort, mixedPort, useTun);
                 }
                 else if (selected is AwgProfile awg)
