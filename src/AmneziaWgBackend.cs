@@ -100,8 +100,8 @@ public sealed class AmneziaWgBackend
     {
         foreach (var svc in FindTunnelServices())
         {
-            var guid = TunnelServiceName.Match(svc).Groups[2].Value;
-            if (File.Exists(ExePath)) try { Run("/uninstalltunnelservice " + guid); } catch { }
+            var tunnel = TunnelServiceName.Match(svc).Groups[2].Value;
+            if (File.Exists(ExePath)) try { Run("/uninstalltunnelservice " + tunnel); } catch { }
             if (FindTunnelServices().Contains(svc))
             {
                 RunSc("stop " + svc);
