@@ -63,7 +63,7 @@ public static class UpdateService
             var notes = S("notes");
             var mandatory = win.TryGetProperty("mandatory", out var m) && m.ValueKind == JsonValueKind.True;
 
-            if (!Version.TryParse(version, out var v2) || v2 <= current)
+            if (!Version.TryParse(version, out var latest) || latest <= current)
                 return null;
             if (!Hex64.IsMatch(sha))
                 return null;
@@ -148,9 +148,8 @@ public static class UpdateService
 
     public static void StartInstall(string installerPath)
     {
-        var pid = Environment.ProcessPath ?? "";
-        var args = $"/c \"\"{installerPath}\" /VERYSILENT /SUPPRESSMSGBOXES /NORESTART & start \"\" \"{pid}\"\""
-            ;
+        var exe = Environment.ProcessPath ?? "";
+        var args = $"/c \"\"{installerPath}\" /VERYSILENT /SUPPRESSMSGBOXES /NORESTART & start \"\" \"{exe}\"\"";
         System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("cmd.exe", args)
         {
             UseShellExecute = false,
