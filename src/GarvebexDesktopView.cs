@@ -75,13 +75,13 @@ public partial class GarvebexDesktopView
         state = value;
         originalDesign?.Render(value);
         var current = value.Servers.FirstOrDefault(item => item.Id == value.SelectedServerId);
-        var powerText = value.Phase switch
+        (string Status, string Button) powerText = value.Phase switch
         {
             GarvebexDesktopPhase.Connecting => ("Подключение…", "Отменить"),
             GarvebexDesktopPhase.Online => ("Подключён", "Отключить"),
             _ => ("Не подключён", "Подключить")
         };
-        StatusText.Text = powerText.Item1;
+        StatusText.Text = powerText.Status;
         HeroTitle.Text = value.Phase switch
         {
             GarvebexDesktopPhase.Connecting => "Установка связи",
@@ -98,8 +98,8 @@ public partial class GarvebexDesktopView
                 _ => "#A093AD"
             }));
         }
-        PowerText.Text = powerText.Item2;
-        AutomationProperties.SetName(PowerButton, powerText.Item2 + " VPN");
+        PowerText.Text = powerText.Button;
+        AutomationProperties.SetName(PowerButton, powerText.Button + " VPN");
         IpText.Text = "IP  " + (value.Ip ?? "—");
         HintLine.Text = value.Hint ?? "";
         HintLine.Visibility = string.IsNullOrWhiteSpace(value.Hint) ? Visibility.Collapsed : Visibility.Visible;

@@ -213,7 +213,7 @@ public partial class MainWindow : Window
         var status = StatusText.Text ?? "";
         var isConnecting = _busy || (!currentlyOnline && (status.StartsWith("Подключение") || status.StartsWith("Переключение")));
         var phase = currentlyOnline ? GarvebexDesktopPhase.Online : isConnecting ? GarvebexDesktopPhase.Connecting : GarvebexDesktopPhase.Offline;
-        var endpoint = currentlyOnline ? _connectedItem?.PingEndpoint?.Item1 : null;
+        var endpoint = currentlyOnline ? _connectedItem?.PingEndpoint?.Host : null;
         var profileKey = $"{phase}|{endpoint}";
         if (_ipProfile != profileKey)
         {

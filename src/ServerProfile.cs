@@ -171,7 +171,7 @@ namespace VpnClient
         public Brush AccentBrush => CardArt.Accent(Name);
         public string PingText => PingService.Text(Host, Port);
         public Brush PingBrush => PingService.BrushFor(Host, Port);
-        public (string, int)? PingEndpoint => (Host, Port);
+        public (string Host, int Port)? PingEndpoint => (Host, Port);
 
         public event PropertyChangedEventHandler PropertyChanged;
         public void NotifyPing()
@@ -204,7 +204,7 @@ namespace VpnClient
         public Brush FlagBrush => CardArt.Flag(Name);
         public Brush AccentBrush => CardArt.Accent(Name);
 
-        public (string, int)? PingEndpoint
+        public (string Host, int Port)? PingEndpoint
         {
             get
             {
@@ -236,7 +236,7 @@ namespace VpnClient
             {
                 if (PingEndpoint is not { } ep)
                     return "";
-                return PingService.Text(ep.Item1, ep.Item2);
+                return PingService.Text(ep.Host, ep.Port);
             }
         }
 
@@ -246,7 +246,7 @@ namespace VpnClient
             {
                 if (PingEndpoint is not { } ep)
                     return Brushes.Gray;
-                return PingService.BrushFor(ep.Item1, ep.Item2);
+                return PingService.BrushFor(ep.Host, ep.Port);
             }
         }
 
