@@ -62,7 +62,7 @@ public partial class App : Application
         _bridge = new InstanceBridge();
         _bridge.Received += msg => Dispatcher.BeginInvoke(() =>
         {
-            if (msg == "show") window.ShowFromTrayPublic();
+            if (msg == "show") window.ShowFromTray();
             else if (ImportLink.LooksLikeImport(msg)) window.HandleImport(msg);
         });
         _bridge.StartServer();

@@ -841,7 +841,7 @@ public partial class MainWindow : Window
         UpdateProgress.Visibility = Visibility.Collapsed;
         UpdateYes.IsEnabled = true;
         UpdateLater.Visibility = info.Mandatory ? Visibility.Collapsed : Visibility.Visible;
-        ShowFromTrayPublic();
+        ShowFromTray();
         UpdateSheet.Visibility = Visibility.Visible;
     }
 
@@ -953,9 +953,7 @@ public partial class MainWindow : Window
         catch { }
     }
 
-    public void ShowFromTrayPublic() => ShowFromTray();
-
-    private void ShowFromTray() => Dispatcher.Invoke(() =>
+    public void ShowFromTray() => Dispatcher.Invoke(() =>
     {
         Show();
         if (WindowState == WindowState.Minimized) WindowState = WindowState.Normal;
