@@ -65,7 +65,7 @@ public static class ConfigBuilder
             if (exeSet.Length > 0)
                 route.Add(new JsonObject { ["process_name"] = ToArray(exeSet), ["outbound"] = "direct" });
         }
-        else if (exeSet.Length > 0) // OnlyListed
+        else if (exeSet.Length > 0) // OnlySelected
             route.Add(new JsonObject { ["process_name"] = ToArray(exeSet), ["outbound"] = "proxy" });
 
         var ruleSetPath = Path.Combine(ruleSetDir, "geoip-ru.srs").Replace('\\', '/');

@@ -14,7 +14,7 @@ public sealed record ImportRequest(ImportKind Kind, string Payload, string Displ
 }
 
 /// <summary>
-/// Формат ссылки: velrovia://import?url=&lt;base64url&gt;&amp;name=&lt;имя&gt;
+/// Формат ссылки: velrovia://import?url=&lt;адрес подписки&gt;&amp;name=&lt;имя&gt;
 ///                velrovia://import?data=&lt;base64url&gt;&amp;name=&lt;имя&gt;
 /// Данные передаются в base64url, чтобы не мешали слеши, ссылки и переносы.
 /// </summary>
